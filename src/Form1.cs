@@ -682,21 +682,21 @@ namespace DupRemove
 				{
 					// If this is a contact, then we need to delete adress details too
 					sSQL = "DELETE FROM [Addresses] WHERE [OwnerTable]='Contacts' AND " + sOwnerDelete;
-					// Each linked-table delete overwrites bOK, so only the last result decides
-					// whether the transaction commits. Earlier failures show up only in m_errors.
+					// Each linked-table delete still runs after one has failed, but bOK stays false
+					// then, so the transaction is rolled back.
 					bOK = ExecuteSQL(sSQL, trans);
 
 					// Delete email details too
 					sSQL = "DELETE FROM [EmailAddresses] WHERE [OwnerTable]='Contacts' AND " + sOwnerDelete;
-					bOK = ExecuteSQL(sSQL, trans);
+					bOK = ExecuteSQL(sSQL, trans) && bOK;
 
 					// Delete phonenumber details too
 					sSQL = "DELETE FROM [PhoneNumbers] WHERE [OwnerTable]='Contacts' AND " + sOwnerDelete;
-					bOK = ExecuteSQL(sSQL, trans);
+					bOK = ExecuteSQL(sSQL, trans) && bOK;
 
 					// Delete contact notes too
 					sSQL = "DELETE FROM [Notes] WHERE [OwnerTable]='Contacts' AND " + sOwnerDelete;	
-					bOK = ExecuteSQL(sSQL, trans);						
+					bOK = ExecuteSQL(sSQL, trans) && bOK;						
 				}
 				else if (sTableName == "Appointments" && bOK != false)
 				{

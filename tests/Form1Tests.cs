@@ -200,6 +200,7 @@ namespace DupRemove.Tests
 
 		[Theory]
 		[InlineData("Appointments", "Notes")]
+		[InlineData("Contacts", "Addresses")]
 		public void RemoveRollsBackABatchWhoseDeleteFailsAndListsTheError(string sTable, string sFailingTable)
 		{
 			Item(sTable, Base, 1, Linked(sTable));
