@@ -124,12 +124,14 @@ namespace DupRemove.Tests
 
 			// unixODBC keeps the ini path it read first, so the failing start runs in a process of
 			// its own
-			ProcessStartInfo start = new ProcessStartInfo("csharp", "-r:DupRemove.exe -e 'try { new DupRemove.Form1(); } catch (Exception e) { Console.Write(e.Message); }'");
+			ProcessStartInfo start = new ProcessStartInfo("csharp", "-r:" + typeof(Form1).Assembly.Location + " -e 'try { new DupRemove.Form1(); } catch (Exception e) { Console.Write(e.Message); }'");
 			start.UseShellExecute = false;
 			start.RedirectStandardOutput = true;
 			start.EnvironmentVariables["ODBCINI"] = "/dev/null";
-			Process child = Process.Start(start);
-			Assert.StartsWith("Failed to open the database!", child.StandardOutput.ReadToEnd());
+			using (Process child = Process.Start(start))
+			{
+				Assert.StartsWith("Failed to open the database!", child.StandardOutput.ReadToEnd());
+			}
 		}
 
 		[Theory]
