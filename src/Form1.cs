@@ -484,7 +484,13 @@ namespace DupRemove
 							// Mark recToCheck as a duplicate
 							if(bAllEqual)
 							{
-								recToCheck.Duplicate = true;
+								// Mark every row of this ID (a contact with several addresses has
+								// several), so that none of them is later used as an original
+								foreach (Record rec in recordsArray)
+								{
+									if (rec.ID == recToCheck.ID)
+										rec.Duplicate = true;
+								}
 								// The ID pair is added to a hidden list that is never cleared, so
 								// it keeps growing across searches.
 								m_duplicatesList.Items.Add("ID " + recCompare.ID.ToString() + " and " + recToCheck.ID.ToString() + " match");
@@ -609,9 +615,9 @@ namespace DupRemove
 						if (tooComplex == true)
 						{
 							// Halving the batch size and looping again retries the same leading
-							// records, because a failed batch is rolled back but its records have
-							// already been removed from the list. If the size reaches zero, the
-							// loop ends and the rest stay in the list.
+							// records, as a batch that is too complex leaves its records in the
+							// list. If the size reaches zero, the loop ends and the rest stay in
+							// the list.
 							maxSimultanuousUpdates = maxSimultanuousUpdates/2;
 						}
 						else
@@ -714,18 +720,18 @@ namespace DupRemove
 					}
 				}
 
-				// Clear the record array
-				foreach (Record rec in recsToRemove)
-				{
-					recs.Remove(rec);
-				}
-
 				// Tell all clients about the change!
 				if (bOK == true)
 				{
 					// The result is ignored here, so a failed folder update still leads to a
 					// commit.
 					UpdateLastModifiedTimeOnAllFolders(trans);
+				}
+
+				// Clear the record array
+				foreach (Record rec in recsToRemove)
+				{
+					recs.Remove(rec);
 				}
 			}
 			catch (Exception)

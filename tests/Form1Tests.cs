@@ -192,6 +192,18 @@ namespace DupRemove.Tests
 		}
 
 		[Fact]
+		public void RemoveKeepsOneOfTwoContactsWhoseAddressRowsLoadInterleaved()
+		{
+			Item("Contacts", Base, 1);
+			Item("Contacts", Base + 1, 1);
+			// The join returns the rows in this order: Base x, Base+1 y, Base+1 x, Base y
+			for (int i = 0; i < 4; i++)
+				Sql("INSERT INTO Addresses (OwnerID, OwnerTable, Address1) VALUES (?, ?, ?)", Base + (i == 1 || i == 2 ? 1 : 0), "Contacts", i % 2 == 0 ? "x" : "y");
+			Remove("Contacts");
+			Assert.Equal(1, Sql("SELECT COUNT(*) FROM Contacts WHERE ID >= ?", Base));
+		}
+
+		[Fact]
 		public void RemoveDeletesMoreThanOneBatch()
 		{
 			for (int i = 0; i < 502; i++)
